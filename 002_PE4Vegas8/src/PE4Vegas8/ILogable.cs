@@ -1,7 +1,11 @@
 using NLog;
 using System.Windows.Forms;
 
+#if VEGAS14
+namespace PE4Vegas14
+#else
 namespace PE4Vegas8
+#endif
 {
     /// <summary>
     /// Contract for components that record log messages.

@@ -1,10 +1,18 @@
 using PE4;
+#if VEGAS14
+using ScriptPortal.Vegas;
+#else
 using Sony.Vegas;
+#endif
 using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Windows.Forms;
+#if VEGAS14
+namespace PE4Vegas14
+#else
 namespace PE4Vegas8
+#endif
 {
     /// <summary>
     /// Custom exception class for PE4 exceptions

@@ -1,11 +1,15 @@
 using NLog;
 using NLog.Config;
-using NLog.Win32.Targets;
+using NLog.Targets;
 
 using System;
 using System.Reflection;
 using PE4;
+#if VEGAS14
+using ScriptPortal.Vegas;
+#else
 using Sony.Vegas;
+#endif
 
 /// <summary>
 /// Module for synchronizing clips, except there is no GUI
@@ -15,7 +19,11 @@ using Sony.Vegas;
 /// 
 /// All Vegas-related code is from the original PluralEyes 3 Workspace script
 /// </summary>
+#if VEGAS14
+namespace PE4Vegas14
+#else
 namespace PE4Vegas8
+#endif
 {
     /// <summary>
     /// Used by PE4 to log all messages that occur within the plugin itself
