@@ -85,7 +85,6 @@ namespace Sony.Vegas
     {
         private readonly List<Track> _tracks = new List<Track>();
 
-        public int Count { get { return _tracks.Count; } }
         public Track this[int index] { get { return _tracks[index]; } }
 
         public void Add(Track track)
@@ -109,7 +108,7 @@ namespace Sony.Vegas
         }
 
         internal Tracks Tracks;
-        public string Name { get; set; }
+        public string Name { get; private set; }
         public int Index { get { return Tracks == null ? -1 : Tracks.IndexOf(this); } }
         public TrackEvents Events { get; private set; }
         public abstract bool IsAudio();
@@ -136,7 +135,6 @@ namespace Sony.Vegas
         internal TrackEvents(Track track) { _track = track; }
 
         public int Count { get { return _events.Count; } }
-        public TrackEvent this[int index] { get { return _events[index]; } }
 
         public void Add(TrackEvent evnt)
         {
@@ -161,7 +159,7 @@ namespace Sony.Vegas
         }
 
         public Timecode Start { get; set; }
-        public Timecode Length { get; set; }
+        public Timecode Length { get; private set; }
         public Track Track { get; internal set; }
         public int Index { get { return Track == null ? -1 : Track.Events.IndexOf(this); } }
         public bool Locked { get; set; }
@@ -340,9 +338,8 @@ namespace Sony.Vegas
     /// </summary>
     public class UndoBlock : IDisposable
     {
-        public UndoBlock(string name) { Name = name; }
+        public UndoBlock(string name) { }
 
-        public string Name { get; private set; }
         public bool Cancel { get; set; }
         public static bool LastCancelled { get; private set; }
         public void Dispose() { LastCancelled = Cancel; }
