@@ -81,22 +81,30 @@ namespace Sony.Vegas
         }
     }
 
-    public class Tracks : IEnumerable<Track>
+    /// <summary>A list whose items learn what holds them as they are added.</summary>
+    public abstract class OwnedList<T> : IEnumerable<T>
     {
-        private readonly List<Track> _tracks = new List<Track>();
+        private readonly List<T> _items = new List<T>();
 
-        public Track this[int index] { get { return _tracks[index]; } }
+        protected abstract void Own(T item);
+        public int Count { get { return _items.Count; } }
+        public T this[int index] { get { return _items[index]; } }
 
-        public void Add(Track track)
+        public void Add(T item)
         {
-            track.Tracks = this;
-            _tracks.Add(track);
+            Own(item);
+            _items.Add(item);
         }
 
-        public bool Remove(Track track) { return _tracks.Remove(track); }
-        internal int IndexOf(Track track) { return _tracks.IndexOf(track); }
-        public IEnumerator<Track> GetEnumerator() { return _tracks.GetEnumerator(); }
+        public bool Remove(T item) { return _items.Remove(item); }
+        internal int IndexOf(T item) { return _items.IndexOf(item); }
+        public IEnumerator<T> GetEnumerator() { return _items.GetEnumerator(); }
         IEnumerator IEnumerable.GetEnumerator() { return GetEnumerator(); }
+    }
+
+    public class Tracks : OwnedList<Track>
+    {
+        protected override void Own(Track track) { track.Tracks = this; }
     }
 
     public abstract class Track
@@ -127,25 +135,12 @@ namespace Sony.Vegas
         public override bool IsAudio() { return false; }
     }
 
-    public class TrackEvents : IEnumerable<TrackEvent>
+    public class TrackEvents : OwnedList<TrackEvent>
     {
         private readonly Track _track;
-        private readonly List<TrackEvent> _events = new List<TrackEvent>();
 
         internal TrackEvents(Track track) { _track = track; }
-
-        public int Count { get { return _events.Count; } }
-
-        public void Add(TrackEvent evnt)
-        {
-            evnt.Track = _track;
-            _events.Add(evnt);
-        }
-
-        public bool Remove(TrackEvent evnt) { return _events.Remove(evnt); }
-        internal int IndexOf(TrackEvent evnt) { return _events.IndexOf(evnt); }
-        public IEnumerator<TrackEvent> GetEnumerator() { return _events.GetEnumerator(); }
-        IEnumerator IEnumerable.GetEnumerator() { return GetEnumerator(); }
+        protected override void Own(TrackEvent evnt) { evnt.Track = _track; }
     }
 
     public abstract class TrackEvent
