@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using PE4;
@@ -71,6 +72,42 @@ namespace PE4Vegas.Tests
                 Assert.Contains(refusal.Item2, boxes[0]);
                 Assert.True(UndoBlock.LastCancelled);
                 Assert.False(File.Exists(P4pOf(refusal.Item1)));
+            }
+
+            // One running instance of the sync application is enough to refuse.
+            string runningApp = Path.Combine(Host.NewFolder(), AppInfo.ProductName);
+            File.Copy("/bin/sleep", runningApp);
+            using (var running = Process.Start(runningApp, "60"))
+            {
+                try
+                {
+                    var boxes = Host.CloseBoxes(CommandFor(Host.SavedProject()).Invoke);
+                    Assert.Contains("Please close the PluralEyes 4 application", Assert.Single(boxes));
+                    Assert.True(UndoBlock.LastCancelled);
+                }
+                finally
+                {
+                    running.Kill();
+                }
+            }
+        }
+
+        [Fact]
+        public void FailureAfterTheExportIsShownAndCancelsTheUndoBlock()
+        {
+            var vegas = Host.SavedProject();
+            vegas.AddTrack(new AudioTrack("A")).AddEvent("/media/a.wav", 0, 1000);
+            string syncApp = Path.Combine(Host.AppDir, "PluralEyes 4.exe");
+            File.Move(syncApp, syncApp + ".hidden");
+            try
+            {
+                var boxes = Host.CloseBoxes(CommandFor(vegas).Invoke);
+                Assert.StartsWith("PluralEyes Error: ", Assert.Single(boxes));
+                Assert.True(UndoBlock.LastCancelled);
+            }
+            finally
+            {
+                File.Move(syncApp + ".hidden", syncApp);
             }
         }
     }

@@ -69,6 +69,7 @@ namespace PE4VegasLoader14
                 // so the log shows one message.
                 if (appDir == null)
                 {
+                    rkPE4Root.Close();
                     throw new RegKeyMissingException();
                 }
                 _appDir = appDir.ToString();

@@ -319,10 +319,10 @@ namespace PE4Vegas8
                         // If the clip is grouped with more than one video clip, then throw an exception
                         if (vegasEvent.IsGrouped && numVideoClipsInGroup > 1)
                         {    
-                            string ex_msg = string.Format("An unexpected group structure was found for an audio clip:\n\n  " + mediaPath + "\n\n" +
+                            string ex_msg = string.Format("An unexpected group structure was found for an audio clip:\n\n  {0}\n\n" +
                             " - the clip was grouped with more than one other clip, or\n" +
                             " - the clip was grouped with another audio clip\n\n" +
-                            "Before synchronizing, each audio clip should be grouped with at most one video clip");
+                            "Before synchronizing, each audio clip should be grouped with at most one video clip", mediaPath);
                             throw new MyException(ex_msg);
                         }
 
@@ -746,7 +746,7 @@ namespace PE4Vegas8
                     }
 
                     // Exit if an instance of PE4 is currently running
-                    bool isPE4Running = System.Diagnostics.Process.GetProcessesByName(AppInfo.ProductName).Length > 1;
+                    bool isPE4Running = System.Diagnostics.Process.GetProcessesByName(AppInfo.ProductName).Length > 0;
                     if (isPE4Running)
                     {
                         throw new MyException("Please close the " + AppInfo.ProductName + " application before running this extension");
@@ -849,8 +849,8 @@ namespace PE4Vegas8
                                     pe3wProject = fastJSON.JSON.ToObject<PluralEyes.Project>(fileContents, pe4ProjectParams);
                                 }
 
-                                // Edits happen inside the undo block; an exception here is only
-                                // logged by the catch below.
+                                // Edits happen inside the undo block; an exception here is logged
+                                // by the catch below and rethrown, which cancels the block.
                                 PluralEyesToVegasProject(pe3wProject, uToTMap, eToUMap, tToFMap, fToTMap);
 
                             }
@@ -859,6 +859,7 @@ namespace PE4Vegas8
                         {
                             LogStringWithTimestamp("PE3W: exception in module/entry point\n");
                             LogStringWithTimestamp(e.Message);
+                            throw;
                         }
 
                         LogStringWithTimestamp("PE3W: finish\n");
