@@ -351,7 +351,7 @@ namespace PE4Vegas8
                         {
                             thisPE3WClip.clipId = "clip" + iClip;
                             thisPE3WClip.clipIndex = vegasEvent.Index;
-                            // Both maps record the clip as being from the audio clip, since that is what appears in the pe4Project file
+                            // Both maps record the clip as being from the audio clip, since that is what appears in the .p4p file
                             clipIdToTrackEventMap[thisPE3WClip.clipId] = vegasEvent;
                             trackEventToClipIdMap[vegasEvent] = thisPE3WClip.clipId;
                             if (vegasEvent.IsGrouped)
@@ -755,23 +755,23 @@ namespace PE4Vegas8
                     string vegasFile = _vegas.Project.FilePath;
 
                     // Example: C:\p\show.veg gives C:\p\show.p4p, overwriting any earlier export.
-                    string pe4Project = Path.GetDirectoryName(vegasFile)
+                    string pe4ProjectPath = Path.GetDirectoryName(vegasFile)
                     + Path.DirectorySeparatorChar
                         + Path.GetFileNameWithoutExtension(vegasFile)
                         + ".p4p";
 
-                    var uToTMap = new Dictionary<string, TrackEvent>();
-                    var eToUMap = new Dictionary<TrackEvent, string>();
-                    var tToFMap = new Dictionary<string,  Track>();
-                    var fToTMap = new Dictionary<Track, string>();
+                    var clipIdToTrackEventMap = new Dictionary<string, TrackEvent>();
+                    var trackEventToClipIdMap = new Dictionary<TrackEvent, string>();
+                    var trackIdToVegasTrackMap = new Dictionary<string,  Track>();
+                    var vegasTrackToTrackIdMap = new Dictionary<Track, string>();
 
                     // The maps tie exported ids to live Vegas objects and must be passed unchanged
                     // to the import step.
-                    var pe3wProject = VegasToPluralEyesProject(pe4Project, uToTMap,eToUMap,tToFMap,fToTMap);
+                    var pe3wProject = VegasToPluralEyesProject(pe4ProjectPath, clipIdToTrackEventMap,trackEventToClipIdMap,trackIdToVegasTrackMap,vegasTrackToTrackIdMap);
 
                     // ------------------------- Begin writing .p4p ------------------------ //
                     {
-                        LogStringWithTimestamp("Writing project to" + pe4Project + "\n");
+                        LogStringWithTimestamp("Writing project to" + pe4ProjectPath + "\n");
                         var pe4ProjectParams = new fastJSON.JSONParameters();
                         // Leave out fields that are null
                         pe4ProjectParams.SerializeNullValues = false;
@@ -780,7 +780,7 @@ namespace PE4Vegas8
                         // on the target types given in code.
                         pe4ProjectParams.UseExtensions = false;
                         // Write the project as JSON
-                        using (var pe3wFile = new StreamWriter(pe4Project))
+                        using (var pe3wFile = new StreamWriter(pe4ProjectPath))
                         {
                             pe3wFile.Write(fastJSON.JSON.ToNiceJSON(pe3wProject, pe4ProjectParams));
                         }
@@ -808,7 +808,7 @@ namespace PE4Vegas8
                             startInfo.FileName = moduleDir + Path.DirectorySeparatorChar + "PluralEyes 4.exe";
                             // Quoted so that a project path containing spaces is passed as one
                             // argument.
-                            startInfo.Arguments = '"' + pe4Project + '"';
+                            startInfo.Arguments = '"' + pe4ProjectPath + '"';
                             startInfo.UseShellExecute = false;
 
                             LogStringWithTimestamp(string.Format("Module location - {0}\n", modulePath));
@@ -823,7 +823,7 @@ namespace PE4Vegas8
                                 proc.WaitForExit();
                                 LogStringWithTimestamp("PluralEyes finished\n");
 
-                                var writeTime = File.GetLastWriteTime(pe4Project);
+                                var writeTime = File.GetLastWriteTime(pe4ProjectPath);
                                 // An unchanged file means nothing was synchronized; the return
                                 // still commits the undo block, which holds no edits.
                                 if (writeTime <= processStartTime)
@@ -840,7 +840,7 @@ namespace PE4Vegas8
                                 pe4ProjectParams.ParametricConstructorOverride = true;
 
                                 // Create a PE3W project from the pe3w_project
-                                using (var pe3wStreamReader = new StreamReader(pe4Project))
+                                using (var pe3wStreamReader = new StreamReader(pe4ProjectPath))
                                 {
 
                                     var fileContents = pe3wStreamReader.ReadToEnd();
@@ -851,7 +851,7 @@ namespace PE4Vegas8
 
                                 // Edits happen inside the undo block; an exception here is logged
                                 // by the catch below and rethrown, which cancels the block.
-                                PluralEyesToVegasProject(pe3wProject, uToTMap, eToUMap, tToFMap, fToTMap);
+                                PluralEyesToVegasProject(pe3wProject, clipIdToTrackEventMap, trackEventToClipIdMap, trackIdToVegasTrackMap, vegasTrackToTrackIdMap);
 
                             }
                         }
