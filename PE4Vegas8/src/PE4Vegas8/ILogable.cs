@@ -17,6 +17,6 @@ namespace PE4Vegas8
         /// </summary>
         void LogStringWithTimestamp(string msg);
 
-        void LogStringB(string msg);
+        void LogString(string msg);
     }
 }

@@ -915,7 +915,7 @@ namespace PE4Vegas8
         /// to disk writes immediately
         /// </summary>
         /// <param name="msg">the message to log</param>
-        public void LogStringB(string msg)
+        public void LogString(string msg)
         {
             // Messages sent before logging is set up are dropped.
             if (!_logAvailable)
@@ -923,7 +923,7 @@ namespace PE4Vegas8
                 return;
             }
             VegasLogger.Info(msg);
-        } // LogStringB()
+        } // LogString()
 
         /// <summary>
         /// Logs a message with a timestamp of the event to disk
@@ -938,8 +938,8 @@ namespace PE4Vegas8
             string timestamp = 
                 String.Format(format, now.Year, now.Month, now.Day, 
                     now.Hour, now.Minute, now.Second);
-            LogStringB(timestamp + msg);
-        } // LogString()
+            LogString(timestamp + msg);
+        } // LogStringWithTimestamp()
 
         /// <summary>
         /// Display the exception's error message and, if possible,
