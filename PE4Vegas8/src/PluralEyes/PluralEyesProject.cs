@@ -306,7 +306,7 @@ namespace PluralEyes
             {
                 // Example: 90090/30000 gives 3003 ms; a timescale of 0 gives infinity or NaN
                 // instead of an exception.
-                return ((double)value * 1e3) / (double)timescale;
+                return value * 1e3 / timescale;
             }
         }
     }
