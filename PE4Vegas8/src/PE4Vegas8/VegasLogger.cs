@@ -36,7 +36,7 @@ namespace PE4Vegas8
         private static NLog.Logger defaultLogger;
 
         /// <summary>
-        /// Unused by the methods shown; the log path comes through Init.
+        /// Not called; the log path comes through Init.
         /// </summary>
         private static string GetLogFilePath()
         {
