@@ -10,7 +10,7 @@ using Xunit;
 namespace PE4Vegas.Tests
 {
     /// <summary>The sync command as the editor's click runs it, through the stand-in sync application.</summary>
-    public class SyncJobTests
+    public class SyncCommandTests
     {
         static CustomCommand CommandFor(Vegas vegas)
         {
